@@ -1,0 +1,11 @@
+namespace Tunny.Core.Ipc
+{
+    public enum WorkerProcessTerminalState
+    {
+        Running,
+        Completed,
+        StoppedByUser,
+        WorkerUnavailable,
+        Disposed,
+    }
+}
