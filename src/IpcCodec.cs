@@ -42,10 +42,8 @@ namespace Tunny.Core.Ipc
             await WriteAsync(stream, length, cancellationToken)
                 .ConfigureAwait(false);
 
-            // Stop between header and payload when cancelled after the header went out; a payload
-            // write cancelled partway can still leave the stream mid-frame.
-            cancellationToken.ThrowIfCancellationRequested();
-            await WriteAsync(stream, payload, cancellationToken)
+            // Once the header went out the payload must follow, so cancellation no longer applies.
+            await WriteAsync(stream, payload, CancellationToken.None)
                 .ConfigureAwait(false);
 
             // Pipe streams are not flushed here; other streams get a flush that cancellation

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,6 +23,36 @@ namespace Core.Tests
             Assert.Equal("hi", IpcCodec.ReadMessage(stream));
             Assert.Equal("hi", IpcCodec.ReadMessage(stream));
             Assert.Null(IpcCodec.ReadMessage(stream));
+        }
+
+        [Fact]
+        public async Task WriteMessageAsync_CancelledAfterHeader_StillWritesWholeFrame()
+        {
+            using var cancellation = new CancellationTokenSource();
+            var stream = new CancelOnWriteStream(cancellation);
+
+            await IpcCodec.WriteMessageAsync(stream, "hi", cancellation.Token);
+
+            stream.Position = 0;
+            Assert.Equal("hi", IpcCodec.ReadMessage(stream));
+        }
+
+        private sealed class CancelOnWriteStream : MemoryStream
+        {
+            private readonly CancellationTokenSource _cancellation;
+
+            public CancelOnWriteStream(CancellationTokenSource cancellation)
+            {
+                _cancellation = cancellation;
+            }
+
+            public override async ValueTask WriteAsync(
+                ReadOnlyMemory<byte> buffer,
+                CancellationToken cancellationToken)
+            {
+                await base.WriteAsync(buffer, cancellationToken);
+                _cancellation.Cancel();
+            }
         }
 
         [Fact]
