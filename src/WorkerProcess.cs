@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using Tunny.Core.Util;
 
 namespace Tunny.Core.Ipc
@@ -60,9 +61,9 @@ namespace Tunny.Core.Ipc
     {
         public static Process Start(string extraArguments, out string pipeName)
         {
-            if (!System.IO.File.Exists(TEnvVariables.WorkerPath))
+            if (!File.Exists(TEnvVariables.WorkerPath))
             {
-                throw new System.IO.FileNotFoundException(
+                throw new FileNotFoundException(
                     "Tunny worker executable was not found.",
                     TEnvVariables.WorkerPath);
             }
@@ -80,7 +81,7 @@ namespace Tunny.Core.Ipc
                 Arguments = arguments,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                WorkingDirectory = System.IO.Path.GetDirectoryName(
+                WorkingDirectory = Path.GetDirectoryName(
                     TEnvVariables.WorkerPath),
             };
             // Points the worker's Python runtime at the configured DLL and suppresses git lookup
