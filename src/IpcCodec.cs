@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -62,9 +61,7 @@ namespace Tunny.Core.Ipc
             byte[] buffer,
             CancellationToken cancellationToken)
         {
-            await stream.WriteAsync(
-                    new ReadOnlyMemory<byte>(buffer),
-                    cancellationToken)
+            await stream.WriteAsync(buffer, cancellationToken)
                 .ConfigureAwait(false);
         }
 
