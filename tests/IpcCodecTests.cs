@@ -28,13 +28,15 @@ namespace Core.Tests
         [Fact]
         public async Task WriteMessageAsync_CancelledAfterHeader_StillWritesWholeFrame()
         {
-            using var cancellation = new CancellationTokenSource();
-            var stream = new CancelOnWriteStream(cancellation);
+            using (var cancellation = new CancellationTokenSource())
+            {
+                var stream = new CancelOnWriteStream(cancellation);
 
-            await IpcCodec.WriteMessageAsync(stream, "hi", cancellation.Token);
+                await IpcCodec.WriteMessageAsync(stream, "hi", cancellation.Token);
 
-            stream.Position = 0;
-            Assert.Equal("hi", IpcCodec.ReadMessage(stream));
+                stream.Position = 0;
+                Assert.Equal("hi", IpcCodec.ReadMessage(stream));
+            }
         }
 
         private sealed class CancelOnWriteStream : MemoryStream
